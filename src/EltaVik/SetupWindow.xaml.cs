@@ -22,10 +22,10 @@ public partial class SetupWindow : Window
     // waiting on the browser, so the waiting listener doesn't outlive it.
     private CancellationTokenSource? _externalCts;
 
-    public SetupWindow()
+    public SetupWindow(FentaZaApiClient api, AuthManager auth)
     {
-        _api = new FentaZaApiClient();
-        _auth = new AuthManager(_api);
+        _api = api;
+        _auth = auth;
         InitializeComponent();
         // An editable ComboBox has no TextChanged event of its own, so the inner text box's routed
         // event is caught here. It is attached before the saved entry is restored, so setting Text
@@ -73,7 +73,7 @@ public partial class SetupWindow : Window
             // A saved password is only offered in the user profile after a password sign-in. The
             // checkbox is only ticked if one was actually found.
             var storedCredential = !ConnectSessionProfile.IsWorker
-                && existing.AuthenticationMode == AuthenticationMode.Password
+                && existing.AuthenticationMode == AuthenticationMode.User
                     ? CredentialStorage.Load()
                     : null;
             if (storedCredential != null)

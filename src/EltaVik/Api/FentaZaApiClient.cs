@@ -786,7 +786,7 @@ public sealed class FentaZaApiClient
                     Path.GetTempPath(), "FentaZa-" + Guid.NewGuid().ToString("N") + ".glb");
                 try
                 {
-                    await File.WriteAllBytesAsync(temporary, optimized.Bytes, ct);
+                    await File.WriteAllBytesAsync(temporary, optimized.Glb, ct);
                     glbId = await UploadVersionAssetAsync(entityId, versionId, "Viewer3D", temporary, ct);
                 }
                 finally { if (File.Exists(temporary)) File.Delete(temporary); }

@@ -33,6 +33,7 @@ public sealed class PublishQueue : IDisposable
                 EnumPublishCommandType.Entity => "publish-entity",
                 _ => "publish"
             },
+            FileName = Path.GetFileName(args.FilePath ?? args.BomPath ?? ""),
             Profile = args.ProfileName,
             Status = "Queued"
         };

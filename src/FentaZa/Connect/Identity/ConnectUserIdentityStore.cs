@@ -101,6 +101,45 @@ public static class ConnectUserIdentityProtocol
         return ReadAsync(pipeName).GetAwaiter().GetResult();
     }
 
+    /// <summary>
+    /// Connect's side of the pipe: answers each connection with one encoded identity and a
+    /// newline, the signed-in user's, or one carrying Error when no user is signed in. Runs until
+    /// <paramref name="ct"/> is cancelled.
+    /// </summary>
+    public static async Task ServeAsync(string pipeName, EltaVik.Auth.AuthManager auth, CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                await using var server = new NamedPipeServerStream(pipeName, PipeDirection.Out, 1,
+                    PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                await server.WaitForConnectionAsync(ct).ConfigureAwait(false);
+                // Only a user login has a releasing user; an API-key connection has none.
+                var identity = auth.IsAuthenticated && auth.AuthenticationMode == EltaVik.Config.AuthenticationMode.User
+                    ? new ConnectUserIdentity
+                    {
+                        Email = auth.CurrentUserEmail ?? "",
+                        UserId = auth.CurrentUserId ?? "",
+                        CapturedAtUtc = DateTimeOffset.UtcNow.ToString("O"),
+                    }
+                    : new ConnectUserIdentity { Error = "No FentaZa user is signed in." };
+                var line = Encoding.UTF8.GetBytes(Encode(identity) + "\n");
+                await server.WriteAsync(line, ct).ConfigureAwait(false);
+                await server.FlushAsync(ct).ConfigureAwait(false);
+                // Windows discards what the reader has not taken yet when the server closes.
+                if (OperatingSystem.IsWindows()) server.WaitForPipeDrain();
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
+            catch (IOException)
+            {
+                // A reader that left early, or a pipe that could not be created: pause, then
+                // serve again.
+                await Task.Delay(500, ct).ConfigureAwait(false);
+            }
+        }
+    }
+
     private static async Task<ConnectUserIdentity> ReadAsync(string pipeName)
     {
         try

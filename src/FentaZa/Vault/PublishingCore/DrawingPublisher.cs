@@ -29,7 +29,7 @@ public sealed class DrawingPublisher
         PublisherSettings settings, PublishingSource source, PublishingFiles files, CancellationToken ct = default,
         ActivePublishingSession? activeSession = null)
     {
-        settings.ValidateConfiguration(require: false);
+        settings.ValidateConfiguration(modelOnly: false);
         var connection = activeSession?.Connection ?? settings.ReadConnection(false);
         if (string.IsNullOrWhiteSpace(source.ExecutingUserEmail))
             throw new PublishingValidationException("The Vault release job is missing the initiating FentaZa user's email. Publishing cannot use the worker account instead.");
@@ -250,7 +250,7 @@ public sealed class DrawingPublisher
                 bomMetadata[Text(part["sourceColumn"])] = Text(bomItem!["name"]);
             }
             var bomPublished = await api.PublishAsync(
-                bomId, files.BomPath, bomMetadata, refreshExisting: true, ct, sourceRows);
+                bomId, files.BomPath, bomMetadata, updateLatestVersion: true, ct, sourceRows);
             // Any row error, warning or row count differing from the parts list makes the run
             // incomplete. The journal stays unfinished so a retry repeats it.
             if (!bomPublished.Success || bomPublished.MainEntityId != parent

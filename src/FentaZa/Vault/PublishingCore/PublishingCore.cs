@@ -33,9 +33,9 @@ public sealed class ModelPublisher {
         ModelAssetFiles? assets = null,
         ActivePublishingSession? activeSession = null
     ) {
-        settings.ValidateConfiguration(requireProfile: true);
+        settings.ValidateConfiguration(modelOnly: true);
         var connection = activeSession?.Connection ?? settings.ReadConnection(
-            requireProfile: true
+            modelOnly: true
         );
         if (
             source.Model != null ||

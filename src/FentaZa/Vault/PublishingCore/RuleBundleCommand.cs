@@ -126,7 +126,7 @@ public static class RuleBundleCommand
                 throw new PublishingValidationException("Sign into FentaZa Connect before publishing.");
             // Only user-login mode enforces a matching signed-in user. An empty executing email
             // skips the check.
-            if (auth.AuthenticationMode == AuthenticationMode.UserLogin &&
+            if (auth.AuthenticationMode == AuthenticationMode.User &&
                 !string.IsNullOrWhiteSpace(bundle.ExecutingUserEmail) &&
                 !string.Equals(auth.CurrentUserEmail, bundle.ExecutingUserEmail,
                     StringComparison.OrdinalIgnoreCase))
@@ -163,7 +163,7 @@ public static class RuleBundleCommand
                 var runner = new PublishRunner(api, auth, log);
                 await runner.RunAsync(new PublishArgs
                 {
-                    CommandType = bundle.IsModel ? EnumPublishCommandType.Root : EnumPublishCommandType.Drawing,
+                    CommandType = bundle.IsModel ? EnumPublishCommandType.Entity : EnumPublishCommandType.Drawing,
                     ProfileName = bundle.MetadataProfile,
                     Metadata = metadata,
                     FilePath = bundle.PdfPath,

@@ -1,0 +1,9 @@
+namespace EltaVik.Publishing;
+
+public enum EnumPublishCommandType
+{
+    Entity,
+    Drawing,
+    Children,
+    Model3D,
+}
