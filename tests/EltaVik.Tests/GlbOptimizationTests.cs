@@ -15,7 +15,7 @@ public class GlbOptimizationTests
     /// Builds a GLB of four meshes with positions, normals and 32-bit indices, plus an optional
     /// embedded image; <paramref name="edit"/> changes the JSON before it is written.
     /// </summary>
-    private static byte[] Glb(int imageBytes = 0, Action<JsonObject>? edit = null)
+    internal static byte[] Glb(int imageBytes = 0, Action<JsonObject>? edit = null)
     {
         var bin = new MemoryStream();
         var views = new JsonArray();

@@ -134,7 +134,6 @@ public static class RuleBundleCommand
                     "A desktop bundle can only execute as the signed-in FentaZa user.");
             if (bundle.ValidateOnly)
             {
-                await auth.EnsureValidTokenAsync(ct);
                 if (auth.AuthenticationMode == AuthenticationMode.ApiKey)
                 {
                     // In API-key mode, validation uses a token delegated to the executing user
@@ -148,6 +147,7 @@ public static class RuleBundleCommand
                 }
                 else
                 {
+                    await auth.EnsureValidTokenAsync(ct);
                     await api.ResolveImportProfileAsync(bundle.MetadataProfile, ct);
                     if (!bundle.IsModel) await api.ResolveImportProfileAsync(bundle.BomProfile, ct);
                 }
