@@ -25,7 +25,12 @@ public sealed class QueueEntry : INotifyPropertyChanged
         }
     }
 
-    public string ActionColor => "#1F4E79";
+    public string ActionColor => Label switch
+    {
+        "publish-drawing" => "#6A1B9A",
+        "publish-children" => "#EF6C00",
+        _ => "#1F4E79",
+    };
 
     public string StatusColor => Status switch
     {
