@@ -30,15 +30,6 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
 
     // ── sessions, as the start joins them ───────────────────────────────────
 
-    private async Task<(FentaZaApiClient Api, AuthManager Auth, MemoryAuthStorage Storage)> SignIn(
-        AuthenticationMode mode = AuthenticationMode.User)
-    {
-        var session = stub.Session(mode);
-        if (mode == AuthenticationMode.ApiKey) await session.Auth.LoginWithApiKeyAsync(ApiStub.ClientId, ApiStub.ClientSecret);
-        else await session.Auth.LoginAsync(ApiStub.Email, ApiStub.Password);
-        return session;
-    }
-
     private PublishRunner Runner((FentaZaApiClient Api, AuthManager Auth, MemoryAuthStorage) session) =>
         new(session.Api, session.Auth, _log.Add);
 
@@ -179,7 +170,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
     public async Task PublishEntity_WritesTheItemAndItsMappedProperties()
     {
         var part = Name("ENT");
-        await Publish(await SignIn(), "--publish-entity", "--profile", "Inventor Item", "--metadata",
+        await Publish(await stub.SignedIn(), "--publish-entity", "--profile", "Inventor Item", "--metadata",
             Meta(("Part Number", part), ("Revision", "B"), ("Description", "Bracket"), ("Material", "Aluminium")));
 
         var item = await Item(part);
@@ -192,7 +183,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
     {
         var part = Name("PDF");
         var pdf = Write(part + ".pdf", Pdf(part));
-        await Publish(await SignIn(), "--publish-entity", "--profile", "Inventor Item", "--metadata", Meta(("Part Number", part)), "--file", pdf);
+        await Publish(await stub.SignedIn(), "--publish-entity", "--profile", "Inventor Item", "--metadata", Meta(("Part Number", part)), "--file", pdf);
 
         Assert.Equal(File.ReadAllBytes(pdf), await Stored((int)(await Item(part))["storedFileId"]!));
     }
@@ -203,7 +194,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
         var part = Name("MOD");
         var source = GlbOptimizationTests.Glb(700_000);
         Assert.True(source.Length > 1_000_000, "The source must exceed the profile's 1 MB Balanced target.");
-        await Runner(await SignIn()).RunAsync(new PublishArgs
+        await Runner(await stub.SignedIn()).RunAsync(new PublishArgs
         {
             CommandType = EnumPublishCommandType.Entity, ProfileName = "Inventor Model Item",
             Metadata = new() { ["Part Number"] = part, ["Revision"] = "A" },
@@ -224,7 +215,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
     {
         var part = Name("DRW");
         var pdf = Write(part + "-sheet1.pdf", Pdf(part));
-        await Publish(await SignIn(), "--publish-drawing", "--profile", "Inventor Item", "--metadata",
+        await Publish(await stub.SignedIn(), "--publish-drawing", "--profile", "Inventor Item", "--metadata",
             Meta(("Part Number", part), ("Revision", "C"), ("Drawing Revision", "2")), "--file", pdf);
 
         var parent = await Item(part);
@@ -237,7 +228,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
     public async Task PublishChildren_LinksTheWorkbookRowsAndReportsCountsAndRowErrors()
     {
         var (parent, a, b) = (Name("ASM"), Name("WSH"), Name("CBL"));
-        var session = await SignIn();
+        var session = await stub.SignedIn();
         await Publish(session, "--publish-entity", "--profile", "Inventor Item", "--metadata", Meta(("Part Number", parent)));
         string[][] children = [["Part Number", "QTY", "Unit", "Description"], [a, "2", "pcs", "Washer"], [b, "1,5", "m", "Cable"]];
         string[] args = ["--publish-children", "--profile", "Inventor Parts List", "--metadata", Meta(("Part Number", parent)), "--bom"];
@@ -259,7 +250,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
     public async Task PublishModel_SignedInAsAUser_ExecutesOnlyAsThatUser()
     {
         var part = Name("VWR");
-        var session = await SignIn();
+        var session = await stub.SignedIn();
         await Publish(session, "--publish-entity", "--profile", "Inventor Item", "--metadata", Meta(("Part Number", part)));
         var glb = GlbOptimizationTests.Glb();
         var refused = Write("refused.glb", glb);
@@ -280,7 +271,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
     public async Task PublishModel_WithAnApiKey_ExecutesAsTheDelegatedUser()
     {
         var part = Name("KEY");
-        var session = await SignIn(AuthenticationMode.ApiKey);
+        var session = await stub.SignedIn(AuthenticationMode.ApiKey);
         const string grace = "grace@acme.example";
         await Publish(session, "--publish-entity", "--profile", "Inventor Item", "--metadata", Meta(("Part Number", part)), "--executing-user-email", grace);
         var glb = GlbOptimizationTests.Glb();
@@ -303,7 +294,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
     {
         var (part, child) = (Name("DSK"), Name("BLT"));
         var bundle = DrawingBundle(part, child);
-        var (code, result) = await Run(await SignIn(), bundle);
+        var (code, result) = await Run(await stub.SignedIn(), bundle);
 
         Assert.True(result.Success, result.Message);
         Assert.Equal((0, false, bundle.CorrelationId), (code, result.ValidationOnly, result.CorrelationId));
@@ -314,7 +305,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
     public async Task DesktopBundle_PublishesAModelWithItsPreviews()
     {
         var part = Name("DMD");
-        var (code, result) = await Run(await SignIn(), ModelBundle(part, GlbOptimizationTests.Glb()));
+        var (code, result) = await Run(await stub.SignedIn(), ModelBundle(part, GlbOptimizationTests.Glb()));
 
         Assert.True(result.Success, result.Message);
         Assert.Equal(0, code);
@@ -329,13 +320,13 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
         var part = Name("VAL");
         var bundle = DrawingBundle(part, Name("VLC"));
         bundle.ValidateOnly = true;
-        var (code, result) = await Run(await SignIn(), bundle);
+        var (code, result) = await Run(await stub.SignedIn(), bundle);
 
         Assert.True(result.Success, result.Message);
         Assert.Equal((0, true), (code, result.ValidationOnly));
         Assert.Null(await Find(part));
         bundle.BomProfile = "No Such Profile";
-        Assert.Equal(1, (await Run(await SignIn(), bundle)).Code);
+        Assert.Equal(1, (await Run(await stub.SignedIn(), bundle)).Code);
     }
 
     [Fact]
@@ -343,7 +334,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
     {
         var bundle = DrawingBundle(Name("VKY"), Name("VKC"));
         bundle.ValidateOnly = true;
-        var (code, result) = await Run(await SignIn(AuthenticationMode.ApiKey), bundle);
+        var (code, result) = await Run(await stub.SignedIn(AuthenticationMode.ApiKey), bundle);
 
         Assert.True(result.Success, result.Message);
         Assert.Equal((0, true), (code, result.ValidationOnly));
@@ -352,7 +343,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
     [Fact]
     public async Task InvalidBundle_WritesAFailedResult()
     {
-        var session = await SignIn();
+        var session = await stub.SignedIn();
         var bundle = DrawingBundle(Name("BAD"), Name("BDC"));
         bundle.CorrelationId = "not-a-guid";
         var (code, result) = await Run(session, bundle);
@@ -370,7 +361,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
     public async Task VaultBundle_PublishesADrawing_ReplaysIt_AndRefusesAnOlderVersion()
     {
         var (part, child) = (Name("VLT"), Name("NUT"));
-        var session = await SignIn(AuthenticationMode.ApiKey);
+        var session = await stub.SignedIn(AuthenticationMode.ApiKey);
         var settings = Settings();
         var bundle = DrawingBundle(part, child);
         bundle.VaultContextPath = Context(settings, DrawingSource(4));
@@ -403,7 +394,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
         var glb = GlbOptimizationTests.Glb(700_000);
         var bundle = ModelBundle(part, glb);
         bundle.VaultContextPath = Context(Settings(), new PublishingSource(Server, Vault, 88, 8801, 2, "A", ApiStub.Email));
-        var (code, result) = await Run(await SignIn(AuthenticationMode.ApiKey), bundle);
+        var (code, result) = await Run(await stub.SignedIn(AuthenticationMode.ApiKey), bundle);
 
         Assert.True(result.Success, result.Message);
         Assert.Equal(0, code);
@@ -420,7 +411,7 @@ public sealed class PublishingJobsTests(ApiStub stub) : IClassFixture<ApiStub>, 
 
     private async Task<(MemoryAuthStorage Storage, PublisherSettings Settings)> Remembered()
     {
-        var (_, _, storage) = await SignIn(AuthenticationMode.ApiKey);
+        var (_, _, storage) = await stub.SignedIn(AuthenticationMode.ApiKey);
         Assert.NotNull(storage.ApiKey);
         var settings = Settings();
         settings.ConnectSettingsFile = WriteJson("connection.json", stub.Connection(AuthenticationMode.ApiKey));

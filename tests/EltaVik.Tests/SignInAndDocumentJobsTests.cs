@@ -14,13 +14,6 @@ namespace EltaVik.Tests;
 /// </summary>
 public class SignInAndDocumentJobsTests(ApiStub stub) : IClassFixture<ApiStub>
 {
-    private async Task<(FentaZaApiClient Api, AuthManager Auth, MemoryAuthStorage Storage)> SignedIn(ApiStub? on = null)
-    {
-        var session = (on ?? stub).Session();
-        await session.Auth.LoginAsync(ApiStub.Email, ApiStub.Password);
-        return session;
-    }
-
     [Fact]
     public async Task PasswordSignIn_ResolvesTheWorkspace_AndAWrongPasswordStoresNothing()
     {
@@ -100,7 +93,7 @@ public class SignInAndDocumentJobsTests(ApiStub stub) : IClassFixture<ApiStub>
     public async Task SavedSession_IsRestoredAndRefreshed_AndLogoutForgetsTheKeyOnlyWhenAsked()
     {
         // A saved session restored at start, by a new session over the same storage.
-        var (_, _, saved) = await SignedIn();
+        var (_, _, saved) = await stub.SignedIn();
         var (api, auth, _) = stub.Session(storage: saved);
         Assert.True(await auth.TryRestoreSessionAsync());
         Assert.Equal(ApiStub.Email, auth.CurrentUserEmail);
@@ -114,7 +107,7 @@ public class SignInAndDocumentJobsTests(ApiStub stub) : IClassFixture<ApiStub>
         await brief.InitializeAsync();
         try
         {
-            var (briefApi, briefAuth, briefStorage) = await SignedIn(brief);
+            var (briefApi, briefAuth, briefStorage) = await brief.SignedIn();
             var before = briefStorage.Tokens!;
             await briefAuth.EnsureValidTokenAsync();
             Assert.NotEqual(before.AccessToken, briefStorage.Tokens?.AccessToken);
@@ -140,7 +133,7 @@ public class SignInAndDocumentJobsTests(ApiStub stub) : IClassFixture<ApiStub>
     [Fact]
     public async Task DocumentCalls_CheckOutDownloadCheckInAndUndo_AndRefuseAnotherUsersCheckout()
     {
-        var (api, _, _) = await SignedIn();
+        var (api, _, _) = await stub.SignedIn();
         var path = Path.Combine(Path.GetTempPath(), "EltaVik-" + Guid.NewGuid().ToString("N") + ".ipt");
         try
         {
@@ -179,7 +172,7 @@ public class SignInAndDocumentJobsTests(ApiStub stub) : IClassFixture<ApiStub>
     [Fact]
     public async Task Workspaces_ListTheUsersWorkspace_AndItsDefault()
     {
-        var (api, _, _) = await SignedIn();
+        var (api, _, _) = await stub.SignedIn();
         var only = Assert.Single(await api.GetMyWorkspacesAsync());
         Assert.Equal((7, "acme", "Acme Engineering"), (only.WorkspaceId, only.Slug, only.Name));
         Assert.Equal(7, await api.GetDefaultWorkspaceIdAsync());

@@ -60,4 +60,14 @@ public sealed class ApiStub : Xunit.IAsyncLifetime
         var api = new Api.FentaZaApiClient(new HttpClient(), Connection(mode));
         return (api, new AuthManager(api, mode, storage) { PersistTokens = true }, storage);
     }
+
+    /// <summary>A session signed in as ada, or with the API key.</summary>
+    public async Task<(Api.FentaZaApiClient Api, AuthManager Auth, MemoryAuthStorage Storage)> SignedIn(
+        AuthenticationMode mode = AuthenticationMode.User)
+    {
+        var session = Session(mode);
+        if (mode == AuthenticationMode.ApiKey) await session.Auth.LoginWithApiKeyAsync(ClientId, ClientSecret);
+        else await session.Auth.LoginAsync(Email, Password);
+        return session;
+    }
 }
