@@ -3,7 +3,7 @@ using System.IO;
 namespace EltaVik.Diagnostics;
 
 /// <summary>
-/// Writes a daily log file under the EltaVik application-data folder (File > View log files).
+/// Writes a daily log file into the EltaVik application-data folder, the one File > View log files opens.
 /// Errors are always written; other lines only in debug mode.
 /// </summary>
 public static class ConnectLogger
@@ -14,7 +14,7 @@ public static class ConnectLogger
 
     internal static string LogFile => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "FentaZa", "EltaVik", "Logs", $"EltaVik-{DateTime.Now:yyyyMMdd}.log");
+        "FentaZa", "EltaVik", $"EltaVik-{DateTime.Now:yyyyMMdd}.log");
 
     public static void Log(string tag, string message, bool error = false)
     {
