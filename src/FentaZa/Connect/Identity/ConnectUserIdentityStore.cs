@@ -63,10 +63,12 @@ public static class ConnectUserIdentityProtocol
     {
         get
         {
-            var sid = WindowsIdentity.GetCurrent().User?.Value
+            using var user = WindowsIdentity.GetCurrent();
+            using var process = Process.GetCurrentProcess();
+            var sid = user.User?.Value
                 ?? throw new InvalidOperationException("Windows user identity is unavailable.");
             return "EltaVik.UserIdentity." + sid + "." +
-                Process.GetCurrentProcess().SessionId.ToString();
+                process.SessionId.ToString();
         }
     }
 
@@ -145,9 +147,10 @@ public static class ConnectUserIdentityProtocol
         try
         {
             // Four seconds covers the whole exchange, and the connect step waits at most 1500 ms.
+            // CurrentUserOnly refuses a pipe server that another user owns.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(4));
             using var pipe = new NamedPipeClientStream(".", pipeName,
-                PipeDirection.In, PipeOptions.Asynchronous);
+                PipeDirection.In, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
             await pipe.ConnectAsync(1500, timeout.Token).ConfigureAwait(false);
             var character = new byte[1];
             // The reply is read byte by byte up to the first newline and decoded only once
@@ -163,7 +166,8 @@ public static class ConnectUserIdentityProtocol
             }
             throw new InvalidOperationException("Invalid FentaZa Connect identity response.");
         }
-        catch (Exception ex) when (ex is IOException or TimeoutException or OperationCanceledException)
+        catch (Exception ex) when (ex is IOException or TimeoutException or OperationCanceledException
+            or UnauthorizedAccessException)
         {
             throw new InvalidOperationException(
                 "Start FentaZa Connect and sign in using User login before publishing or releasing in Vault.");

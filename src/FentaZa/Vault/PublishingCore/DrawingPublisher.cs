@@ -342,7 +342,11 @@ public sealed class DrawingPublisher
 
     private static async Task<JsonNode> Envelope(HttpResponseMessage response, CancellationToken ct)
     {
-        var root = JsonNode.Parse(await response.Content.ReadAsStringAsync(ct));
+        var body = await response.Content.ReadAsStringAsync(ct);
+        JsonNode? root = null;
+        // A failure whose body is empty or not JSON (a gateway page) still reaches the status check.
+        try { root = JsonNode.Parse(body); }
+        catch (JsonException) when (!response.IsSuccessStatusCode) { }
         // A non-success status or a missing "ok": true throws, carrying the server message when
         // one is present.
         if (!response.IsSuccessStatusCode || root?["ok"]?.GetValue<bool>() != true)

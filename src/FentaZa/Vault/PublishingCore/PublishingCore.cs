@@ -113,7 +113,11 @@ public sealed class ModelPublisher {
                     ct
                 );
             var raw = await response.Content.ReadAsStringAsync(ct);
-            var element = JsonNode.Parse(raw);
+            JsonNode? element = null;
+            // A failure whose body is empty or not JSON (a gateway page) still reaches the status
+            // check.
+            try { element = JsonNode.Parse(raw); }
+            catch (JsonException) when (!response.IsSuccessStatusCode) { }
             // The call succeeds only when the HTTP status is a success and the body's "ok" is
             // true. Otherwise the server's message is used when one is present.
             if (!response.IsSuccessStatusCode ||
