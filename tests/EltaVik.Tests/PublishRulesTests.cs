@@ -23,7 +23,6 @@ public class PublishRulesTests
         var entity = PublishArgs.TryParse(["--publish-entity", "--profile", "Items", "--metadata", "{\"Name\":\"X\"}"])!;
         Assert.Equal(EnumPublishCommandType.Entity, entity.CommandType);
         Assert.Equal("X", entity.Metadata["Name"]);
-        Assert.Empty(PublishArgs.TryParse(["--publish-entity", "--profile", "Items", "--metadata", "{oops"])!.Metadata);
 
         var model = PublishArgs.TryParse(["--publish-model", "--key", " P-1 ", "--file", "m.glb"])!;
         Assert.Equal((EnumPublishCommandType.Model3D, "P-1", "m.glb"), (model.CommandType, model.EntityKey, model.FilePath));
@@ -34,6 +33,7 @@ public class PublishRulesTests
     [InlineData("--publish-entity", "--profile", "Items")]
     [InlineData("--publish-children", "--metadata", "{}", "--profile")]
     [InlineData("--publish-model", "--key", "P-1")]
+    [InlineData("--publish-entity", "--profile", "Items", "--metadata", "{oops")]
     public void TryParse_ReturnsNullWithoutACommandOrItsRequiredValues(params string[] args)
     {
         Assert.Null(PublishArgs.TryParse(args));

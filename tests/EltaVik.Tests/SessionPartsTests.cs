@@ -81,6 +81,28 @@ public class SessionPartsTests
     }
 
     [Fact]
+    public async Task LoopbackListener_PassesOverAnIdleConnectionAndOtherPaths()
+    {
+        using var listener = new LoopbackAuthListener();
+        listener.Start();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var waiting = listener.WaitForCodeAsync(timeout.Token);
+        // A browser's speculative connection that sends nothing, then a request for another path.
+        using var idle = new TcpClient();
+        await idle.ConnectAsync("127.0.0.1", listener.Port);
+        var clients = new List<TcpClient>();
+        foreach (var target in new[] { "/favicon.ico", "/callback?code=abc" })
+        {
+            var client = new TcpClient();
+            clients.Add(client);
+            await client.ConnectAsync("127.0.0.1", listener.Port);
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"GET {target} HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"));
+        }
+        Assert.Equal("abc", await waiting);
+        clients.ForEach(c => c.Dispose());
+    }
+
+    [Fact]
     public void Logger_WritesInformationOnlyInDebugModeAndErrorsAlways()
     {
         var was = ConnectLogger.IsDebugMode;

@@ -32,6 +32,9 @@ public class SignInAndDocumentJobsTests(ApiStub stub) : IClassFixture<ApiStub>
         Assert.Equal(ApiStub.Email, auth.CurrentUserEmail);
         Assert.Equal((AuthenticationMode.User, api.CoreBaseUrl), (storage.Tokens?.AuthenticationMode, storage.Tokens?.CoreBaseUrl));
         Assert.StartsWith("%PDF", Encoding.ASCII.GetString(await api.DownloadFileAsync(103)));
+        // A saved server address with a trailing slash and no tenant address reaches the same workspace.
+        api.UpdateConnection(new ConnectionSettings { CoreBaseUrl = stub.Url + "/", WorkspaceId = 7 });
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(await api.DownloadFileAsync(103)));
 
         var (_, refusedAuth, empty) = stub.Session();
         var refused = await Assert.ThrowsAsync<ApiException>(() => refusedAuth.LoginAsync(ApiStub.Email, "not-the-password"));

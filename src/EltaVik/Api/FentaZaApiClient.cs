@@ -621,8 +621,9 @@ public sealed class FentaZaApiClient
         var base_ = string.IsNullOrWhiteSpace(_connection.TenantApiBaseUrl)
             ? _connection.CoreBaseUrl
             : _connection.TenantApiBaseUrl;
-        // Example: WorkspaceId 7 and "imports/defs" give "{base}/api/wid/7/imports/defs".
-        return $"{base_}/api/wid/{_connection.WorkspaceId}/{path}";
+        // Example: WorkspaceId 7 and "imports/defs" give "{base}/api/wid/7/imports/defs"; a
+        // trailing slash on the base is dropped, as the other calls drop it.
+        return $"{base_.TrimEnd('/')}/api/wid/{_connection.WorkspaceId}/{path}";
     }
 
     /// <summary>

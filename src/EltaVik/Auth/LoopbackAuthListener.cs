@@ -36,25 +36,34 @@ public sealed class LoopbackAuthListener : IDisposable
     /// </summary>
     public async Task<string> WaitForCodeAsync(CancellationToken ct)
     {
-        // Accepts exactly one connection and treats its request as the callback. The path is never
-        // checked.
-        using var client = await _listener.AcceptTcpClientAsync(ct);
-        using var stream = client.GetStream();
-        var requestLine = await ReadRequestLineAsync(stream, ct);
-        var query = ParseQuery(requestLine);
+        // Accepts connections until one requests the callback path. A connection that sends no
+        // request line within two seconds (a browser's speculative connection) or asks for another
+        // path is closed unanswered.
+        while (true)
+        {
+            using var client = await _listener.AcceptTcpClientAsync(ct);
+            using var stream = client.GetStream();
+            using var idle = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            idle.CancelAfter(TimeSpan.FromSeconds(2));
+            string requestLine;
+            try { requestLine = await ReadRequestLineAsync(stream, idle.Token); }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { continue; }
+            if (requestLine.Split(' ') is not [_, var target, ..] || target.Split('?')[0] != "/callback") continue;
+            var query = ParseQuery(requestLine);
 
-        query.TryGetValue("error", out var error);
-        query.TryGetValue("code", out var code);
-        var ok = string.IsNullOrWhiteSpace(error) && !string.IsNullOrWhiteSpace(code);
-        // The page is written before any throw, so the browser always gets an answer.
-        await RespondAsync(stream, ok, ct);
+            query.TryGetValue("error", out var error);
+            query.TryGetValue("code", out var code);
+            var ok = string.IsNullOrWhiteSpace(error) && !string.IsNullOrWhiteSpace(code);
+            // The page is written before any throw, so the browser always gets an answer.
+            await RespondAsync(stream, ok, ct);
 
-        if (!ok)
-            throw new InvalidOperationException(string.IsNullOrWhiteSpace(error)
-                ? "Sign-in did not return a code."
-                : error);
-        // ok guarantees a non-blank code.
-        return code!;
+            if (!ok)
+                throw new InvalidOperationException(string.IsNullOrWhiteSpace(error)
+                    ? "Sign-in did not return a code."
+                    : error);
+            // ok guarantees a non-blank code.
+            return code!;
+        }
     }
 
     private static async Task<string> ReadRequestLineAsync(NetworkStream stream, CancellationToken ct)

@@ -84,8 +84,18 @@ public sealed class CheckoutManager
         // make the write fail. If 12_part.ipt exists, the copy goes to 12_part (2).ipt.
         var localPath = GetAvailableLocalPath(
             Path.Combine(CheckoutFolder, $"{storedFileId}_{safeFileName}"));
-        var bytes = await _api.DownloadFileAsync(storedFileId, ct);
-        await File.WriteAllBytesAsync(localPath, bytes, ct);
+        byte[] bytes;
+        try
+        {
+            bytes = await _api.DownloadFileAsync(storedFileId, ct);
+            await File.WriteAllBytesAsync(localPath, bytes, ct);
+        }
+        catch when (!isReadOnly)
+        {
+            // Nothing is tracked yet, so the checkout taken above is released on the server.
+            try { await _api.UndoCheckOutAsync(storedFileId, CancellationToken.None); } catch { }
+            throw;
+        }
         // Hash of the bytes as downloaded. After the editor closes, a matching hash means undo the
         // checkout instead of creating a new version.
         var originalHash = Convert.ToHexString(SHA256.HashData(bytes));
@@ -123,10 +133,9 @@ public sealed class CheckoutManager
 
     public async Task CheckInAsync(CheckedOutFile file, CancellationToken ct = default, bool showSuccess = true)
     {
-        await _auth.EnsureValidTokenAsync(ct);
-
         try
         {
+            await _auth.EnsureValidTokenAsync(ct);
             // Upload the edited file into the existing stored file (receives the next version).
             var checkedIn = await _api.CheckInAsync(file.StoredFileId, file.LocalPath, ct);
             // The entry is dropped only after the server accepts the upload. On a general failure
@@ -260,10 +269,9 @@ public sealed class CheckoutManager
 
     public async Task UndoCheckOutAsync(CheckedOutFile file, CancellationToken ct = default)
     {
-        await _auth.EnsureValidTokenAsync(ct);
-
         try
         {
+            await _auth.EnsureValidTokenAsync(ct);
             await _api.UndoCheckOutAsync(file.StoredFileId, ct);
             // The local copy is deleted only after the server undo succeeds. If it fails, the file
             // and its entry are kept.
@@ -335,13 +343,13 @@ public sealed class CheckoutManager
         try
         {
             // FileShare.None fails with IOException while any other process holds a handle on the
-            // file.
+            // file. A file that is gone counts as released, so the watch ends.
             using var stream = File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             return false;
         }
         catch (IOException)
         {
-            return true;
+            return File.Exists(path);
         }
     }
 

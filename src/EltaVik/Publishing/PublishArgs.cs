@@ -22,7 +22,7 @@ public sealed class PublishArgs
 
     /// <summary>
     /// The first flag present wins, in this order: entity, drawing, children, model. Returns null
-    /// if no flag is present or required values are missing.
+    /// if no flag is present, required values are missing or the metadata cannot be read.
     /// </summary>
     public static PublishArgs? TryParse(string[] args)
     {
@@ -58,14 +58,15 @@ public sealed class PublishArgs
     {
         var profileName = GetFlag(args, "--profile");
         var metaArg = GetFlag(args, "--metadata");
-        if (string.IsNullOrWhiteSpace(profileName) || string.IsNullOrWhiteSpace(metaArg))
+        if (string.IsNullOrWhiteSpace(profileName) || string.IsNullOrWhiteSpace(metaArg)
+            || ReadMetadata(metaArg) is not { } metadata)
             return null;
 
         return new PublishArgs
         {
             CommandType = type,
             ProfileName = profileName,
-            Metadata = ReadMetadata(metaArg),
+            Metadata = metadata,
             FilePath = GetFlag(args, "--file"),
             BomPath = GetFlag(args, "--bom"),
             ExecutingUserEmail = GetFlag(args, "--executing-user-email"),
@@ -83,7 +84,7 @@ public sealed class PublishArgs
         return index >= 0 && index + 1 < args.Length ? args[index + 1] : null;
     }
 
-    private static Dictionary<string, string> ReadMetadata(string metaArg)
+    private static Dictionary<string, string>? ReadMetadata(string metaArg)
     {
         try
         {
@@ -92,14 +93,15 @@ public sealed class PublishArgs
             var json = File.Exists(metaArg)
                 ? File.ReadAllText(metaArg, System.Text.Encoding.UTF8)
                 : metaArg;
-            // A JSON null, malformed JSON or an unreadable file all yield empty metadata instead
-            // of failing the parse.
+            // A JSON null yields empty metadata. Malformed JSON or an unreadable file is logged
+            // and fails the parse, as missing metadata does.
             return JsonSerializer.Deserialize<Dictionary<string, string>>(json)
                    ?? new Dictionary<string, string>();
         }
-        catch
+        catch (Exception ex)
         {
-            return new Dictionary<string, string>();
+            Diagnostics.ConnectLogger.LogError("Publish", $"The metadata could not be read: {ex.Message}");
+            return null;
         }
     }
 }

@@ -165,11 +165,9 @@ public sealed class PublishRunner
 
     private async Task RunChildrenAsync(PublishArgs args, int importDefId, string label, CancellationToken ct)
     {
+        // RunAsync logs the failure and rethrows it, so the queue marks the job failed.
         if (string.IsNullOrWhiteSpace(args.BomPath) || !File.Exists(args.BomPath))
-        {
-            _log($"[{label}] ❌ BOM file not found: {args.BomPath}");
-            return;
-        }
+            throw new InvalidOperationException($"BOM file not found: {args.BomPath}");
 
         _log($"[{label}] BOM: {Path.GetFileName(args.BomPath)}");
 
