@@ -82,12 +82,12 @@ public sealed class DrawingPublisher
             ? auth.GetDelegatedPublishingTokenAsync(source.ExecutingUserEmail, ct)
             : activeSession.GetTokenAsync(source.ExecutingUserEmail, ct));
         api.SetBearerToken(publishingToken.Token);
-        var op = await api.ResolveImportProfileAsync(settings.MetadataProfile, ct);
-        var bomId = await api.ResolveImportProfileAsync(settings.BomProfile, ct);
+        var metadataProfileId = await api.ResolveImportProfileAsync(settings.MetadataProfile, ct);
+        var bomProfileId = await api.ResolveImportProfileAsync(settings.BomProfile, ct);
         async Task EnsureTokenAsync()
         {
             // The token is refreshed within a minute of expiry, before each workspace call made
-            // through Application.
+            // through CallApiAsync.
             if (publishingToken.Expiration <= DateTime.UtcNow.AddMinutes(1))
             {
                 publishingToken = await (activeSession is null
@@ -96,15 +96,15 @@ public sealed class DrawingPublisher
                 api.SetBearerToken(publishingToken.Token);
             }
         }
-        async Task<JsonNode> Application(string path, object? query = null)
+        async Task<JsonNode> CallApiAsync(string path, object? body = null)
         {
             await EnsureTokenAsync();
             var url = $"{connection.TenantApiBaseUrl.TrimEnd('/')}/api/wid/{connection.WorkspaceId}/{path}";
-            using var r = query is null ? await http.GetAsync(url, ct) : await http.PostAsJsonAsync(url, query, ct);
+            using var r = body is null ? await http.GetAsync(url, ct) : await http.PostAsJsonAsync(url, body, ct);
             return await Envelope(r, ct);
         }
-        var profile = await Application($"imports/defs/{op}");
-        var bomProfile = await Application($"imports/defs/{bomId}");
+        var profile = await CallApiAsync($"imports/defs/{metadataProfileId}");
+        var bomProfile = await CallApiAsync($"imports/defs/{bomProfileId}");
         // A missing flag or configuration value fails here, because null never equals the expected
         // value.
         if (profile["isEnabled"]?.GetValue<bool>() != true || bomProfile["isEnabled"]?.GetValue<bool>() != true
@@ -114,9 +114,9 @@ public sealed class DrawingPublisher
         var mainMaps = profile["maps"]!.AsArray();
         int? identityProperty = TargetProperty(IdentityMetadata), versionProperty = TargetProperty(VersionMetadata), iterationProperty = TargetProperty(IterationMetadata);
         // An entityId above zero means the metadata already resolves to an existing item.
-        var resolvedItem = await Application($"imports/defs/{op}/resolve-item", metadata);
+        var resolvedItem = await CallApiAsync($"imports/defs/{metadataProfileId}/resolve-item", metadata);
         var item = resolvedItem["entityId"]?.GetValue<int>() is > 0
-            ? await Application($"entities/definitions/{resolvedItem["entityId"]!.GetValue<int>()}") : null;
+            ? await CallApiAsync($"entities/definitions/{resolvedItem["entityId"]!.GetValue<int>()}") : null;
         var tracking = new[] { identityProperty, versionProperty, iterationProperty }.Where(p => p.HasValue).Select(p => p!.Value).ToArray();
         // Two tracking fields on one property would overwrite each other and break the version
         // ordering check.
@@ -125,8 +125,8 @@ public sealed class DrawingPublisher
         var targetCategory = profile["targetCategoryId"]?.GetValue<int>() ?? 0;
         if (classifyOnPublish)
         {
-            var preview = await Application(
-                $"imports/defs/{op}/classification-preview",
+            var preview = await CallApiAsync(
+                $"imports/defs/{metadataProfileId}/classification-preview",
                 new { Metadata = metadata, ExistingCategoryId = item?["categoryId"]?.GetValue<int>() });
             targetCategory = preview["categoryId"]!.GetValue<int>();
             // Classification must not write tracking properties, or stored version values could
@@ -135,7 +135,7 @@ public sealed class DrawingPublisher
                 throw new PublishingValidationException("Classification cannot override exported Vault tracking values.");
         }
         if (targetCategory <= 0) throw new PublishingValidationException("Configure a main item category or a matching classification automation.");
-        var assigned = (await Application($"categories/{targetCategory}/assigned-properties")).AsArray()
+        var assigned = (await CallApiAsync($"categories/{targetCategory}/assigned-properties")).AsArray()
             .Select(p => p!["propertyDefId"]!.GetValue<int>()).ToHashSet();
         // Tracking properties outside the category would not be stored, and every later run would
         // see no saved version.
@@ -170,7 +170,7 @@ public sealed class DrawingPublisher
         bool assertedIdentity = item is not null && HeaderValue(item, identityProperty) == incomingIdentity
             && HeaderValue(item, versionProperty) == referencedModel.Version.ToString(CultureInfo.InvariantCulture)
             && HeaderValue(item, iterationProperty) == referencedModel.IterationId.ToString(CultureInfo.InvariantCulture);
-        var beforeUses = item is null ? new JsonArray() : (await Application($"entities/{item["entityId"]}/uses"))["rows"]!.AsArray();
+        var beforeUses = item is null ? new JsonArray() : (await CallApiAsync($"entities/{item["entityId"]}/uses"))["rows"]!.AsArray();
         // The BOM counts as already published for this model version if the model journal says so,
         // a drawing run completed, or the item already has children. In that case the BOM import
         // below is skipped and only verified.
@@ -185,11 +185,11 @@ public sealed class DrawingPublisher
             && (classifyOnPublish || item!["categoryId"]?.GetValue<int>() != targetCategory))
         {
             ValidateBomRows(bomProfile, files.PartsListPath,
-                (await Application($"entities/{item!["entityId"]}/uses"))["rows"]!.AsArray());
-            var reclassified = await api.PublishAsync(op, metadata, ct);
+                (await CallApiAsync($"entities/{item!["entityId"]}/uses"))["rows"]!.AsArray());
+            var reclassified = await api.PublishAsync(metadataProfileId, metadata, ct);
             if (!reclassified.Success || reclassified.MainEntityId is not { } publishedParent || publishedParent != item!["entityId"]!.GetValue<int>())
                 throw new PublishingValidationException("Classification did not resolve the existing model parent.");
-            item = await Application($"entities/definitions/{reclassified.MainEntityId}");
+            item = await CallApiAsync($"entities/definitions/{reclassified.MainEntityId}");
             if (item!["categoryId"]?.GetValue<int>() != targetCategory) throw new PublishingValidationException("The import did not apply the configured model category.");
         }
 
@@ -200,10 +200,10 @@ public sealed class DrawingPublisher
             var done = journal.Result ?? throw new PublishingValidationException("The completed synchronization receipt is invalid.");
             if (!assertedIdentity || item?["entityId"]?.GetValue<int>() != done.ParentEntityId)
                 throw new PublishingValidationException("The previously published model ownership was changed in FentaZa.");
-            var drawing = await Application($"entities/definitions/{done.DrawingEntityId}");
-            var doneUses = (await Application($"entities/{done.ParentEntityId}/uses"))["rows"]!.AsArray();
+            var drawing = await CallApiAsync($"entities/definitions/{done.DrawingEntityId}");
+            var doneUses = (await CallApiAsync($"entities/{done.ParentEntityId}/uses"))["rows"]!.AsArray();
             ValidateBomRows(bomProfile, files.PartsListPath, doneUses);
-            await EnsureClassificationAsync(bomId, sourceRows);
+            await EnsureClassificationAsync(bomProfileId, sourceRows);
             if (!doneUses.Any(r => r?["linkChildEntityId"]?.GetValue<int>() == done.DrawingEntityId)
              || Text(drawing!["revision"]) != source.Revision
              || Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(await api.DownloadFileAsync(drawing["storedFileId"]!.GetValue<int>(), ct))) != files.PdfSHA256)
@@ -211,25 +211,24 @@ public sealed class DrawingPublisher
             return done with { Replayed = true };
         }
 
-        var beforeBomId = item?["entityId"]?.GetValue<int>();
-        var beforeBom = beforeUses;
+        var existingParentId = item?["entityId"]?.GetValue<int>();
         // An existing PDF with this name must already be a child of this parent, since it is
         // reused or updated further down.
         var priorPdf = await FindAsync(Path.GetFileName(files.PdfPath));
-        if (priorPdf is not null && !beforeBom.Any(r => r?["linkChildEntityId"]?.GetValue<int>() == priorPdf["entityId"]!.GetValue<int>()))
+        if (priorPdf is not null && !beforeUses.Any(r => r?["linkChildEntityId"]?.GetValue<int>() == priorPdf["entityId"]!.GetValue<int>()))
             throw new PublishingValidationException("An existing PDF with this name belongs to another parent; resolve the document identity before publishing.");
 
         int parent;
         if (hasConfirmedBomState)
         {
-            parent = beforeBomId!.Value;
-            ValidateBomRows(bomProfile, files.PartsListPath, beforeBom);
+            parent = existingParentId!.Value;
+            ValidateBomRows(bomProfile, files.PartsListPath, beforeUses);
         }
         else
         {
-            var published = await api.PublishAsync(op, metadata, ct);
+            var published = await api.PublishAsync(metadataProfileId, metadata, ct);
             // When the item already existed, the import must resolve that same parent.
-            if (!published.Success || published.MainEntityId is not { } parsedParent || parsedParent <= 0 || (beforeBomId is not null && parsedParent != beforeBomId))
+            if (!published.Success || published.MainEntityId is not { } parsedParent || parsedParent <= 0 || (existingParentId is not null && parsedParent != existingParentId))
                 throw new PublishingValidationException("The metadata publication did not resolve the expected BOM parent.");
             parent = parsedParent;
             var bomMetadata = new Dictionary<string, string?>(metadata);
@@ -244,13 +243,13 @@ public sealed class DrawingPublisher
                 && bomProfile["maps"]!.AsArray().SingleOrDefault(m => m?["isMainItem"]?.GetValue<bool>() == true
                     && m["isKey"]?.GetValue<bool>() == true
                     && Text(m["sourceType"]) == "Metadata"
-                    && Text(m["targetField"]) is "sys_Name" or "Name") is { } part)
+                    && Text(m["targetField"]) is "sys_Name" or "Name") is { } nameKeyMap)
             {
-                var bomItem = await Application($"entities/definitions/{parent}");
-                bomMetadata[Text(part["sourceColumn"])] = Text(bomItem!["name"]);
+                var bomItem = await CallApiAsync($"entities/definitions/{parent}");
+                bomMetadata[Text(nameKeyMap["sourceColumn"])] = Text(bomItem!["name"]);
             }
             var bomPublished = await api.PublishAsync(
-                bomId, files.BomPath, bomMetadata, updateLatestVersion: true, ct, sourceRows);
+                bomProfileId, files.BomPath, bomMetadata, updateLatestVersion: true, ct, sourceRows);
             // Any row error, warning or row count differing from the parts list makes the run
             // incomplete. The journal stays unfinished so a retry repeats it.
             if (!bomPublished.Success || bomPublished.MainEntityId != parent
@@ -258,10 +257,10 @@ public sealed class DrawingPublisher
                 || bomPublished.Warnings.Count > 0 || sourceRows.Count != bomPublished.RowResults.Count)
                 throw new PublishingValidationException("BOM publication returned row errors or warnings; the synchronization is incomplete.");
         }
-        var afterBom = (await Application($"entities/{parent}/uses"))["rows"]!.AsArray();
+        var afterBom = (await CallApiAsync($"entities/{parent}/uses"))["rows"]!.AsArray();
         // A refresh import must not drop links that existed before, including an already attached
         // PDF.
-        foreach (var previous in beforeBom)
+        foreach (var previous in beforeUses)
             if (!afterBom.Any(r => r?["linkChildEntityId"]?.GetValue<int>() == previous?["linkChildEntityId"]?.GetValue<int>()))
                 throw new PublishingValidationException("An existing linked child was removed during BOM publication.");
         ValidateBomRows(bomProfile, files.PartsListPath, afterBom);
@@ -269,7 +268,7 @@ public sealed class DrawingPublisher
         // flag unset, and a retry runs the BOM import again.
         modelJournal.MarkBomPublished();
         // Component classification runs separately only when the BOM import was skipped.
-        if (hasConfirmedBomState) await EnsureClassificationAsync(bomId, sourceRows);
+        if (hasConfirmedBomState) await EnsureClassificationAsync(bomProfileId, sourceRows);
 
         var existingPdf = await FindAsync(Path.GetFileName(files.PdfPath));
         // The PDF is reused only when the stored file's hash matches the export and it is linked
@@ -283,19 +282,19 @@ public sealed class DrawingPublisher
         // rather than create a second document.
         if (existingPdf is not null && documentId != existingPdf["entityId"]!.GetValue<int>()) throw new PublishingValidationException("PDF publication created a different drawing document.");
         journal.PdfPublished(documentId);
-        var drawingEntity = await Application($"entities/definitions/{documentId}");
+        var drawingEntity = await CallApiAsync($"entities/definitions/{documentId}");
         if (Text(drawingEntity!["revision"]) != source.Revision)
         {
             await EnsureTokenAsync();
             // The version and revision just read are sent along with the new revision. The result
             // is then read back again.
-            using var revision = await http.PutAsJsonAsync(connection.TenantApiBaseUrl.TrimEnd('/') + "/api/wid/"
+            using var revisionResponse = await http.PutAsJsonAsync(connection.TenantApiBaseUrl.TrimEnd('/') + "/api/wid/"
                 + connection.WorkspaceId + "/entities/" + documentId + "/revision",
                 new { revision = source.Revision, expectedEntityVerId = drawingEntity["entityVerId"]!.GetValue<int>(), expectedRevision = Text(drawingEntity["revision"]) }, ct);
-            await Envelope(revision, ct);
-            drawingEntity = await Application($"entities/definitions/{documentId}");
+            await Envelope(revisionResponse, ct);
+            drawingEntity = await CallApiAsync($"entities/definitions/{documentId}");
         }
-        var parentEntity = await Application($"entities/definitions/{parent}");
+        var parentEntity = await CallApiAsync($"entities/definitions/{parent}");
         // Model and drawing revisions are tracked apart and must both hold.
         if (Text(parentEntity!["revision"]) != referencedModel.Revision || Text(drawingEntity["revision"]) != source.Revision)
             throw new PublishingValidationException("FentaZa did not preserve the separate model and drawing revisions.");
@@ -320,16 +319,16 @@ public sealed class DrawingPublisher
         {
             // Only the first page of 100 is searched, and names are compared again ignoring case.
             // More than one hit is rejected as ambiguous.
-            var rows = (await Application("entities/definitions/search", new { PageNumber = 1, PageSize = 100, Filters = new[] { new { Field = "Name", Op = "Equals", Value1 = name, IgnoreCase = true } } }))["rows"]!.AsArray()
+            var rows = (await CallApiAsync("entities/definitions/search", new { PageNumber = 1, PageSize = 100, Filters = new[] { new { Field = "Name", Op = "Equals", Value1 = name, IgnoreCase = true } } }))["rows"]!.AsArray()
                 .Where(r => string.Equals(Text(r?["properties"]?["Name"]), name, StringComparison.OrdinalIgnoreCase)).ToArray();
             if (rows.Length > 1) throw new PublishingValidationException("A FentaZa item name is ambiguous.");
-            return rows.Length == 0 ? null : await Application("entities/definitions/" + rows[0]!["entityId"]!.GetValue<int>());
+            return rows.Length == 0 ? null : await CallApiAsync("entities/definitions/" + rows[0]!["entityId"]!.GetValue<int>());
         }
         async Task EnsureClassificationAsync(
             int importDefinitionId, IReadOnlyList<Dictionary<string, string?>> rows)
         {
             if (!classifyComponents) return;
-            var actions = (await Application(
+            var actions = (await CallApiAsync(
                 $"imports/defs/{importDefinitionId}/classify-components",
                 new { Metadata = metadata, Rows = rows }))
                 .AsArray();
@@ -374,24 +373,24 @@ public sealed class DrawingPublisher
     public static void ValidateBomRows(JsonNode profile, string partsListPath, JsonArray uses)
     {
         var maps = profile["maps"]!.AsArray();
-        var name = maps.SingleOrDefault(m => m?["isMainItem"]?.GetValue<bool>() == false
+        var keyMap = maps.SingleOrDefault(m => m?["isMainItem"]?.GetValue<bool>() == false
             && m?["isKey"]?.GetValue<bool>() == true && Text(m["targetField"]) == "sys_Name")
             ?? throw new PublishingValidationException("Configure the BOM item-name key in its import profile.");
-        var qty = maps.SingleOrDefault(m => Text(m?["targetType"]) == "LinkField" && Text(m?["targetField"]) == "Qty")
+        var quantityMap = maps.SingleOrDefault(m => Text(m?["targetType"]) == "LinkField" && Text(m?["targetField"]) == "Qty")
             ?? throw new PublishingValidationException("Configure the BOM quantity column in its import profile.");
         var source = JsonSerializer.Deserialize<List<Dictionary<string, string?>>>(File.ReadAllText(partsListPath), Json)
             ?? throw new PublishingValidationException("The exported parts list is invalid.");
         foreach (var row in source)
         {
             // A row without the key or quantity column throws KeyNotFoundException.
-            var key = row[Text(name["sourceColumn"])];
-            var count = row[Text(qty["sourceColumn"])];
+            var key = row[Text(keyMap["sourceColumn"])];
+            var quantityText = row[Text(quantityMap["sourceColumn"])];
             // Children are matched by definitionName, falling back to name.
             var matching = uses.Where(r => string.Equals(Text(r?["definitionName"] ?? r?["name"]), key, StringComparison.OrdinalIgnoreCase)).ToArray();
             if (matching.Length != 1) throw new PublishingValidationException("A published BOM row is missing or duplicated.");
             // Quantity text is a number with an optional unit, and a comma counts as the decimal
             // mark. "2,5 mm" gives 2.5 and "mm"; "1,000" gives 1.
-            var match = Regex.Match(count!, @"^\s*(\d+(?:[.,]\d+)?)\s*(.*?)\s*$");
+            var match = Regex.Match(quantityText!, @"^\s*(\d+(?:[.,]\d+)?)\s*(.*?)\s*$");
             if (!match.Success || !decimal.TryParse(match.Groups[1].Value.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var expectedQty)
              || matching[0]!["qty"]?.GetValue<decimal>() != expectedQty) throw new PublishingValidationException("A published BOM quantity does not match the drawing.");
             var unit = match.Groups[2].Value;

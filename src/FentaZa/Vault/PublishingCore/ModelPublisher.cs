@@ -90,15 +90,15 @@ public sealed class ModelPublisher {
         metadata["Vault File Iteration Id"] = source.IterationId.ToString(
             System.Globalization.CultureInfo.InvariantCulture
         );
-        metadata["Revision"] = text = source.Revision;
-        metadata["Vault Revision"] = text;
+        metadata["Revision"] = source.Revision;
+        metadata["Vault Revision"] = source.Revision;
         metadata["Vault Release Account Email"] = source.ExecutingUserEmail;
         // The client is disposed when the method returns, so a factory must hand out a client that
         // may be disposed.
         using var http = _clientFactory?.Invoke() ?? new HttpClient {
             Timeout = TimeSpan.FromMinutes(3)
         };
-        async Task<JsonNode> QkAsync(
+        async Task<JsonNode> CallApiAsync(
             string path,
             object? body = null
         ) {
@@ -165,7 +165,7 @@ public sealed class ModelPublisher {
             settings.ModelMetadataProfile,
             ct
         );
-        var profile = await QkAsync(
+        var profile = await CallApiAsync(
             $"imports/defs/{profileId}"
         );
         if (profile["isEnabled"]?.GetValue<bool>() != true ||
@@ -176,7 +176,7 @@ public sealed class ModelPublisher {
         var maps = profile["maps"]!.AsArray();
         // The item is resolved from the enriched metadata, so name and entityId reflect what the
         // import will match.
-        var preResolved = await QkAsync(
+        var preResolved = await CallApiAsync(
             $"imports/defs/{profileId}/resolve-item",
             metadata
         );
@@ -245,7 +245,7 @@ public sealed class ModelPublisher {
         var existingId = preResolved["entityId"]?.GetValue<int>();
         // A missing or zero entityId means a new item, so there is no earlier state to check.
         var before = existingId > 0
-            ? await QkAsync(
+            ? await CallApiAsync(
                 "entities/definitions/" + preResolved["entityId"]!.GetValue<int>()
             )
             : null;
@@ -262,7 +262,7 @@ public sealed class ModelPublisher {
                 source.IterationId
             );
         }
-        var preview = await QkAsync(
+        var preview = await CallApiAsync(
             $"imports/defs/{profileId}/classification-preview",
             new {
                 Metadata = metadata,
@@ -276,7 +276,7 @@ public sealed class ModelPublisher {
                 "Classification cannot override exported Vault tracking values."
             );
         }
-        var assignedProperties = await QkAsync(
+        var assignedProperties = await CallApiAsync(
             $"categories/{preview["categoryId"]}/assigned-properties"
         );
         var assigned = assignedProperties.AsArray()
@@ -305,7 +305,7 @@ public sealed class ModelPublisher {
             throw new PublishingValidationException(
                 "The model import did not resolve the expected item."
             );
-        var verified = await QkAsync(
+        var verified = await CallApiAsync(
             $"entities/definitions/{published.MainEntityId}"
         );
         // The import is read back and must match the pre-resolved name (ignoring case), the

@@ -103,10 +103,10 @@ public static class RuleBundleCommand
                 {
                     // Exercise the real scoped identity and profile resolution path without reading
                     // workbook/PDF files, signing, uploading, promoting or opening a dialog.
-                    var validation = await active.GetTokenAsync(context.Source.ExecutingUserEmail, ct);
+                    var validationToken = await active.GetTokenAsync(context.Source.ExecutingUserEmail, ct);
                     // Without a factory, a local client with a three-minute timeout is used.
                     using var http = httpClientFactory?.Invoke() ?? new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
-                    var scoped = api.CreatePublishingClient(http, validation.Token);
+                    var scoped = api.CreatePublishingClient(http, validationToken.Token);
                     await scoped.ResolveImportProfileAsync(bundle.MetadataProfile, ct);
                     // Model bundles have no BOM, so only drawings resolve a BOM profile.
                     if (!bundle.IsModel)
@@ -138,9 +138,9 @@ public static class RuleBundleCommand
                 {
                     // In API-key mode, validation uses a token delegated to the executing user
                     // rather than the key's own identity.
-                    var validation = await auth.GetDelegatedPublishingTokenAsync(bundle.ExecutingUserEmail, ct);
+                    var validationToken = await auth.GetDelegatedPublishingTokenAsync(bundle.ExecutingUserEmail, ct);
                     using var http = httpClientFactory?.Invoke() ?? new HttpClient();
-                    var scoped = api.CreatePublishingClient(http, validation.Token);
+                    var scoped = api.CreatePublishingClient(http, validationToken.Token);
                     await scoped.ResolveImportProfileAsync(bundle.MetadataProfile, ct);
                     if (!bundle.IsModel)
                         await scoped.ResolveImportProfileAsync(bundle.BomProfile, ct);
