@@ -505,12 +505,12 @@ public sealed class FentaZaApiClient
         form.Add(fileContent, "file", Path.GetFileName(filePath));
 
         using var response = await _http.PostAsync(Wid("documents/publish-drawing"), form, ct);
-        var res = await ReadEnvelopeAsync<DrawingDocumentResult>(response, ct);
+        var result = await ReadEnvelopeAsync<DrawingDocumentResult>(response, ct);
         // A false Success and a missing or non-positive id both count as failure; the server's
         // Error is preferred as the message.
-        if (!res.Success || res.DocumentEntityId is not > 0)
-            throw new InvalidOperationException(res.Error ?? "Drawing document publication failed.");
-        return res.DocumentEntityId.Value;
+        if (!result.Success || result.DocumentEntityId is not > 0)
+            throw new InvalidOperationException(result.Error ?? "Drawing document publication failed.");
+        return result.DocumentEntityId.Value;
     }
 
     private sealed class DrawingDocumentResult
@@ -618,12 +618,12 @@ public sealed class FentaZaApiClient
     private string Wid(string path)
     {
         // Prefer the workspace's TenantApiBaseUrl; fall back to CoreBaseUrl when it is not set.
-        var base_ = string.IsNullOrWhiteSpace(_connection.TenantApiBaseUrl)
+        var baseUrl = string.IsNullOrWhiteSpace(_connection.TenantApiBaseUrl)
             ? _connection.CoreBaseUrl
             : _connection.TenantApiBaseUrl;
         // Example: WorkspaceId 7 and "imports/defs" give "{base}/api/wid/7/imports/defs"; a
         // trailing slash on the base is dropped, as the other calls drop it.
-        return $"{base_.TrimEnd('/')}/api/wid/{_connection.WorkspaceId}/{path}";
+        return $"{baseUrl.TrimEnd('/')}/api/wid/{_connection.WorkspaceId}/{path}";
     }
 
     /// <summary>
@@ -637,8 +637,7 @@ public sealed class FentaZaApiClient
         bool includeFailureReason = false)
     {
         var body = await res.Content.ReadAsStringAsync(ct);
-        const string tag = "API";
-        Diagnostics.ConnectLogger.Log(tag, $"{(int)res.StatusCode} {res.RequestMessage?.Method} {res.RequestMessage?.RequestUri}");
+        Diagnostics.ConnectLogger.Log("API", $"{(int)res.StatusCode} {res.RequestMessage?.Method} {res.RequestMessage?.RequestUri}");
         // Sensitive responses may carry credential material, so their bodies are never logged.
         if (!sensitive)
             Diagnostics.ConnectLogger.Log("API", "Response: " + body);
@@ -674,8 +673,7 @@ public sealed class FentaZaApiClient
     private async Task EnsureOkAsync(HttpResponseMessage res, CancellationToken ct)
     {
         var body = await res.Content.ReadAsStringAsync(ct);
-        const string tag = "API";
-        Diagnostics.ConnectLogger.Log(tag, $"{(int)res.StatusCode} {res.RequestMessage?.Method} {res.RequestMessage?.RequestUri}");
+        Diagnostics.ConnectLogger.Log("API", $"{(int)res.StatusCode} {res.RequestMessage?.Method} {res.RequestMessage?.RequestUri}");
         // Log error bodies only — success bodies may be large
         if (!res.IsSuccessStatusCode)
             Diagnostics.ConnectLogger.Log("API", $"Error response: {body}", true);

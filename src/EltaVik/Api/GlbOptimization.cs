@@ -98,16 +98,16 @@ public static partial class GlbOptimization
                 || primitives.Any(p => p["extensions"] is not null || p["targets"] is not null || IsTriangles(p) && p["indices"] is null))
                 throw new UnsupportedGlbException();
             if (meshes.Count > 0) triangles = TotalTriangles(root);
-            var a = new Args { bin = bin, output = new MemoryStream(), outputViews = new JsonArray(), outputAccessors = new JsonArray() };
-            var b = new Input { oldAccessors = root["accessors"]?.AsArray() ?? new JsonArray(), oldViews = root["bufferViews"]?.AsArray() ?? new JsonArray() };
+            var state = new OutputState { bin = bin, output = new MemoryStream(), outputViews = new JsonArray(), outputAccessors = new JsonArray() };
+            var input = new Input { oldAccessors = root["accessors"]?.AsArray() ?? new JsonArray(), oldViews = root["bufferViews"]?.AsArray() ?? new JsonArray() };
             var parts = new List<(JsonObject Primitive, uint[] Indices, float[] Positions, List<HashSet<uint>> Components)>();
             foreach (var p in primitives.Where(IsTriangles))
             {
                 ct.ThrowIfCancellationRequested();
-                var positions = MemoryMarshal.Cast<byte, float>(Read(p["attributes"]!["POSITION"]!.GetValue<int>(), out var definition, out _, ref a, ref b)).ToArray();
+                var positions = MemoryMarshal.Cast<byte, float>(Read(p["attributes"]!["POSITION"]!.GetValue<int>(), out var definition, out _, ref state, ref input)).ToArray();
                 if (definition["componentType"]!.GetValue<int>() != 5126 || definition["type"]!.GetValue<string>() != "VEC3") throw new UnsupportedGlbException();
                 if (positions.Any(v => !float.IsFinite(v))) throw new InvalidDataException("GLB positions must be finite.");
-                var data = Read(p["indices"]!.GetValue<int>(), out definition, out _, ref a, ref b);
+                var data = Read(p["indices"]!.GetValue<int>(), out definition, out _, ref state, ref input);
                 uint[] indices = definition["componentType"]!.GetValue<int>() switch
                 {
                     5121 => data.Select(i => (uint)i).ToArray(),
@@ -125,30 +125,30 @@ public static partial class GlbOptimization
             // Views used only by primitives are rewritten; the rest (images, animation and skin
             // data) are carried over whole, with the accessors that point into them.
             var geometry = primitives.SelectMany(p => p["attributes"]!.AsObject().Select(x => x.Value!.GetValue<int>()).Append(p["indices"]?.GetValue<int>() ?? -1)).ToHashSet();
-            var others = Enumerable.Range(0, b.oldAccessors.Count).Where(i => !geometry.Contains(i)).ToList();
+            var others = Enumerable.Range(0, input.oldAccessors.Count).Where(i => !geometry.Contains(i)).ToList();
             var images = root["images"]?.AsArray() ?? new JsonArray();
-            var kept = others.Select(i => b.oldAccessors[i]!["bufferView"]).Concat(images.Select(i => i!["bufferView"])).Where(v => v is not null).Select(v => v!.GetValue<int>()).ToHashSet();
-            var dropped = geometry.Where(i => i >= 0).Select(i => b.oldAccessors[i]!["bufferView"]?.GetValue<int>() ?? -1).Where(v => !kept.Contains(v)).ToHashSet();
+            var kept = others.Select(i => input.oldAccessors[i]!["bufferView"]).Concat(images.Select(i => i!["bufferView"])).Where(v => v is not null).Select(v => v!.GetValue<int>()).ToHashSet();
+            var dropped = geometry.Where(i => i >= 0).Select(i => input.oldAccessors[i]!["bufferView"]?.GetValue<int>() ?? -1).Where(v => !kept.Contains(v)).ToHashSet();
             var viewMap = new Dictionary<int, int>();
             long carried = 0;
-            for (int v = 0; v < b.oldViews.Count; v++)
+            for (int v = 0; v < input.oldViews.Count; v++)
             {
                 if (dropped.Contains(v)) continue;
-                var view = b.oldViews[v]!;
+                var view = input.oldViews[v]!;
                 if ((view["buffer"]?.GetValue<int>() ?? 0) != 0 || view["extensions"] is not null) throw new UnsupportedGlbException();
                 int offset = view["byteOffset"]?.GetValue<int>() ?? 0, length = view["byteLength"]!.GetValue<int>();
                 if (offset < 0 || length < 0 || (long)offset + length > bin.Length) throw new InvalidDataException("GLB buffer view exceeds the binary chunk.");
-                viewMap[v] = Announcement(bin.AsSpan(offset, length).ToArray(), view["target"]?.GetValue<int>(), ref a);
-                if (view["byteStride"] is { } stride) a.outputViews[viewMap[v]]!["byteStride"] = stride.DeepClone();
+                viewMap[v] = AddBufferView(bin.AsSpan(offset, length).ToArray(), view["target"]?.GetValue<int>(), ref state);
+                if (view["byteStride"] is { } stride) state.outputViews[viewMap[v]]!["byteStride"] = stride.DeepClone();
                 carried += length;
             }
             var accessorMap = new Dictionary<int, int>();
             foreach (int i in others)
             {
-                var accessor = b.oldAccessors[i]!.DeepClone().AsObject();
+                var accessor = input.oldAccessors[i]!.DeepClone().AsObject();
                 if (accessor["sparse"] is not null || accessor["extensions"] is not null) throw new UnsupportedGlbException();
                 if (accessor["bufferView"] is { } view) accessor["bufferView"] = viewMap[view.GetValue<int>()];
-                a.outputAccessors.Add(accessor); accessorMap[i] = a.outputAccessors.Count - 1;
+                state.outputAccessors.Add(accessor); accessorMap[i] = state.outputAccessors.Count - 1;
             }
             foreach (var image in images) if (image!["bufferView"] is { } view) image["bufferView"] = viewMap[view.GetValue<int>()];
             foreach (var skin in root["skins"]?.AsArray() ?? new JsonArray())
@@ -162,13 +162,13 @@ public static partial class GlbOptimization
             // attributes are padded to 4-byte elements, which glTF requires.
             int Write(int id, int[]? vertices, int target, bool position = false)
             {
-                var data = Read(id, out var definition, out int size, ref a, ref b);
+                var data = Read(id, out var definition, out int size, ref state, ref input);
                 if (position && (size != 12 || definition["componentType"]!.GetValue<int>() != 5126)) throw new UnsupportedGlbException();
                 int count = vertices?.Length ?? data.Length / size, stride = target == 34962 ? size + 3 & ~3 : size;
                 var packed = new byte[checked(count * stride)];
                 for (int i = 0; i < count; i++) data.AsSpan((vertices?[i] ?? i) * size, size).CopyTo(packed.AsSpan(i * stride));
-                int result = Accessor(definition, packed, count, target, ref a, position);
-                if (stride != size) a.outputViews[^1]!["byteStride"] = stride;
+                int result = Accessor(definition, packed, count, target, ref state, position);
+                if (stride != size) state.outputViews[^1]!["byteStride"] = stride;
                 return result;
             }
             // Points, lines and strips keep all their data; an accessor they share is written once.
@@ -195,7 +195,7 @@ public static partial class GlbOptimization
                 var guides = new List<(float[] Values, int Width, float Weight)>();
                 foreach (var (name, id) in p["attributes"]!.AsObject())
                 {
-                    var data = Read(id!.GetValue<int>(), out var definition, out int size, ref a, ref b);
+                    var data = Read(id!.GetValue<int>(), out var definition, out int size, ref state, ref input);
                     if (data.Length / size != vertexCount) throw new InvalidDataException("GLB attributes of one primitive must have the same count.");
                     var values = MemoryMarshal.Cast<byte, float>(data).ToArray();
                     if ((name == "NORMAL" || name.StartsWith("TEXCOORD_") || name.StartsWith("COLOR_")) && definition["componentType"]!.GetValue<int>() == 5126
@@ -251,19 +251,19 @@ public static partial class GlbOptimization
                 p["attributes"] = newAttributes;
                 // 65535 is the restart value, so 16-bit indices fit up to 65535 vertices.
                 bool small = order.Count < 65535;
-                var indexDefinition = b.oldAccessors[p["indices"]!.GetValue<int>()]!.DeepClone().AsObject();
+                var indexDefinition = input.oldAccessors[p["indices"]!.GetValue<int>()]!.DeepClone().AsObject();
                 indexDefinition["componentType"] = small ? 5123 : 5125;
                 var indexBytes = small
                     ? MemoryMarshal.AsBytes(compact.Select(i => (ushort)i).ToArray().AsSpan()).ToArray()
                     : MemoryMarshal.AsBytes(compact.AsSpan()).ToArray();
-                p["indices"] = Accessor(indexDefinition, indexBytes, compact.Length, 34963, ref a);
+                p["indices"] = Accessor(indexDefinition, indexBytes, compact.Length, 34963, ref state);
                 uploadedTriangles += compact.Length / 3;
                 uploadedComponents += Components(final, positions).Count;
             }
-            if (a.outputViews.Count > 0) root["bufferViews"] = a.outputViews; else root.Remove("bufferViews");
-            if (a.outputAccessors.Count > 0) root["accessors"] = a.outputAccessors; else root.Remove("accessors");
-            buffers[0]!["byteLength"] = a.output.Length;
-            var glb = WriteGlb(root, a.output.ToArray());
+            if (state.outputViews.Count > 0) root["bufferViews"] = state.outputViews; else root.Remove("bufferViews");
+            if (state.outputAccessors.Count > 0) root["accessors"] = state.outputAccessors; else root.Remove("accessors");
+            buffers[0]!["byteLength"] = state.output.Length;
+            var glb = WriteGlb(root, state.output.ToArray());
             if (glb.Length >= source.Length) return Unchanged("The rewritten GLB was not smaller, so it is published as exported.");
             string reason = carried >= target
                 ? FormattableString.Invariant($"Images and other non-mesh data alone take {carried / 1_000_000.0:0.###} MB.")
@@ -378,21 +378,21 @@ public static partial class GlbOptimization
 
     private static byte[] WriteGlb(JsonObject root, byte[] bin)
     {
-        var j = Encoding.UTF8.GetBytes(root.ToJsonString());
+        var jsonBytes = Encoding.UTF8.GetBytes(root.ToJsonString());
         // Rounds up to a multiple of 4. Example: 13 becomes 16.
-        int jp = j.Length + 3 & ~3;
-        int bp = bin.Length + 3 & ~3;
-        var glb = new byte[checked(28 + jp + bp)];
+        int jsonChunkLength = jsonBytes.Length + 3 & ~3;
+        int binChunkLength = bin.Length + 3 & ~3;
+        var glb = new byte[checked(28 + jsonChunkLength + binChunkLength)];
         using var stream = new MemoryStream(glb);
         using var writer = new BinaryWriter(stream);
         writer.Write(0x46546C67u); writer.Write(2u); writer.Write((uint)glb.Length);
-        writer.Write((uint)jp); writer.Write(0x4E4F534Au); writer.Write(j);
-        while (stream.Position < 20 + jp) writer.Write((byte)0x20);
-        writer.Write((uint)bp); writer.Write(0x004E4942u); writer.Write(bin);
+        writer.Write((uint)jsonChunkLength); writer.Write(0x4E4F534Au); writer.Write(jsonBytes);
+        while (stream.Position < 20 + jsonChunkLength) writer.Write((byte)0x20);
+        writer.Write((uint)binChunkLength); writer.Write(0x004E4942u); writer.Write(bin);
         return glb;
     }
 
-    private struct Args
+    private struct OutputState
     {
     public byte[] bin; public MemoryStream output;
     public JsonArray outputViews; public JsonArray outputAccessors;
@@ -406,9 +406,9 @@ public static partial class GlbOptimization
     /// <summary>
     /// Copies the accessor's elements into a tightly packed array, dropping the view's stride.
     /// </summary>
-    private static byte[] Read(int id, out JsonObject definition, out int elementSize, ref Args a, ref Input b)
+    private static byte[] Read(int id, out JsonObject definition, out int elementSize, ref OutputState state, ref Input input)
     {
-        definition = b.oldAccessors[id]!.AsObject();
+        definition = input.oldAccessors[id]!.AsObject();
         if (definition["sparse"] is not null || definition["extensions"] is not null) throw new UnsupportedGlbException();
         int componentSize = definition["componentType"]!.GetValue<int>() switch
         { 5120 or 5121 => 1, 5122 or 5123 => 2, 5125 or 5126 => 4, _ => throw new UnsupportedGlbException() };
@@ -416,35 +416,35 @@ public static partial class GlbOptimization
         { "SCALAR" => 1, "VEC2" => 2, "VEC3" => 3, "VEC4" => 4, _ => throw new UnsupportedGlbException() };
         elementSize = componentSize * components;
         int count = definition["count"]!.GetValue<int>();
-        var view = b.oldViews[definition["bufferView"]!.GetValue<int>()]!;
+        var view = input.oldViews[definition["bufferView"]!.GetValue<int>()]!;
         if ((view["buffer"]?.GetValue<int>() ?? 0) != 0 || view["extensions"] is not null) throw new UnsupportedGlbException();
         int stride = view["byteStride"]?.GetValue<int>() ?? elementSize, offset = view["byteOffset"]?.GetValue<int>() ?? 0,
             accessorOffset = definition["byteOffset"]?.GetValue<int>() ?? 0, length = view["byteLength"]!.GetValue<int>();
         // Checks that the last element ends inside the view, and that the view lies within the BIN
         // data.
-        if (count < 0 || stride < elementSize || offset < 0 || accessorOffset < 0 || (long)offset + length > a.bin.Length || count > 0 && accessorOffset + (long)(count - 1) * stride + elementSize > length)
+        if (count < 0 || stride < elementSize || offset < 0 || accessorOffset < 0 || (long)offset + length > state.bin.Length || count > 0 && accessorOffset + (long)(count - 1) * stride + elementSize > length)
         {
             throw new InvalidDataException("GLB accessor exceeds its buffer view.");
         }
         var data = new byte[checked(count * elementSize)];
-        for (int i = 0; i < count; i++) a.bin.AsSpan(checked(offset + accessorOffset + i * stride), elementSize).CopyTo(data.AsSpan(i * elementSize));
+        for (int i = 0; i < count; i++) state.bin.AsSpan(checked(offset + accessorOffset + i * stride), elementSize).CopyTo(data.AsSpan(i * elementSize));
         return data;
     }
 
-    private static int Announcement(byte[] bytes, int? target, ref Args a)
+    private static int AddBufferView(byte[] bytes, int? target, ref OutputState state)
     {
-        while (a.output.Length % 4 != 0) a.output.WriteByte(0);
-        var view = new JsonObject { ["buffer"] = 0, ["byteOffset"] = checked((int)a.output.Position), ["byteLength"] = bytes.Length };
+        while (state.output.Length % 4 != 0) state.output.WriteByte(0);
+        var view = new JsonObject { ["buffer"] = 0, ["byteOffset"] = checked((int)state.output.Position), ["byteLength"] = bytes.Length };
         if (target.HasValue) view["target"] = target.Value;
-        a.outputViews.Add(view); a.output.Write(bytes); return a.outputViews.Count - 1;
+        state.outputViews.Add(view); state.output.Write(bytes); return state.outputViews.Count - 1;
     }
 
-    private static int Accessor(JsonObject original, byte[] bytes, int count, int? target, ref Args a, bool position = false)
+    private static int Accessor(JsonObject original, byte[] bytes, int count, int? target, ref OutputState state, bool position = false)
     {
         var accessor = original.DeepClone().AsObject();
         // The new view is packed with no offset, so the old offset and bounds no longer apply.
         accessor.Remove("byteOffset"); accessor.Remove("min"); accessor.Remove("max");
-        accessor["bufferView"] = Announcement(bytes, target, ref a); accessor["count"] = count;
+        accessor["bufferView"] = AddBufferView(bytes, target, ref state); accessor["count"] = count;
         // Recomputes bounds only for positions, reading 12 bytes (three floats) per vertex. An
         // empty accessor gets no bounds.
         if (position && count > 0)
@@ -458,6 +458,6 @@ public static partial class GlbOptimization
             accessor["min"] = new JsonArray(min.Select(v => (JsonNode?)JsonValue.Create(v)).ToArray());
             accessor["max"] = new JsonArray(max.Select(v => (JsonNode?)JsonValue.Create(v)).ToArray());
         }
-        a.outputAccessors.Add(accessor); return a.outputAccessors.Count - 1;
+        state.outputAccessors.Add(accessor); return state.outputAccessors.Count - 1;
     }
 }
