@@ -393,8 +393,7 @@ public sealed class AuthManager
     {
         try
         {
-            var handler = new JsonWebTokenHandler();
-            var token = handler.ReadJsonWebToken(jwt);
+            var token = new JsonWebTokenHandler().ReadJsonWebToken(jwt);
             return token.Claims.FirstOrDefault(c =>
                 c.Type is "email" or "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")
                 ?.Value;

@@ -44,15 +44,15 @@ public static class ConnectSessionProfile
     {
         var legacy = ReadLegacy();
         var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        var user = Path.Combine(appData, "FentaZa", "EltaVik", "User");
-        var userSettings = Path.Combine(user, "connection.json");
+        var userFolder = Path.Combine(appData, "FentaZa", "EltaVik", "User");
+        var userSettings = Path.Combine(userFolder, "connection.json");
         // The legacy file is read before selection because its mode decides the profile when no
         // flag is given.
         IsWorker = SelectWorker(args, legacy?.AuthenticationMode, File.Exists(userSettings));
         // A worker keeps the legacy file as its own; it is copied into the user folder only for a
         // user, or when it was in User mode.
         if (IsWorker && legacy?.AuthenticationMode != AuthenticationMode.User) return;
-        if (legacy is not null) PrepareUserProfile(legacy, user);
+        if (legacy is not null) PrepareUserProfile(legacy, userFolder);
     }
 
     public static void PrepareUserProfile(ConnectionSettings legacy, string userFolder)

@@ -30,18 +30,18 @@ public static class ConnectionSettingsLoader
                 return null;
 
             // A file holding the JSON literal null also yields null here.
-            var s = JsonSerializer.Deserialize<ConnectionSettings>(json);
+            var settings = JsonSerializer.Deserialize<ConnectionSettings>(json);
 
             // Older installs defaulted to the old api origin.
             // Self-heal so existing installs don't need a re-login.
-            if (s is not null &&
-                string.Equals(s.CoreBaseUrl?.TrimEnd('/'), "https://api.fentaza.example",
+            if (settings is not null &&
+                string.Equals(settings.CoreBaseUrl?.TrimEnd('/'), "https://api.fentaza.example",
                     StringComparison.OrdinalIgnoreCase))
             {
-                s.CoreBaseUrl = "https://core.fentaza.example";
+                settings.CoreBaseUrl = "https://core.fentaza.example";
             }
 
-            return s;
+            return settings;
         }
         catch (JsonException) { return null; }
         catch (IOException) { return null; }

@@ -8,7 +8,7 @@ namespace EltaVik.Config;
 /// </summary>
 public static class StartupRegistrar
 {
-    private const string RegistryKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private static string AppName =>
         ConnectSessionProfile.IsWorker ? "EltaVik" : "EltaVik.User";
 
@@ -21,7 +21,7 @@ public static class StartupRegistrar
         var legacy = ConnectionSettingsLoader.LoadFrom(ConnectSessionProfile.LegacySettingsFile);
         if (legacy is null) return;
         var exe = Environment.ProcessPath;
-        using var key = Registry.CurrentUser.OpenSubKey(RegistryKey, writable: true);
+        using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: true);
         // Only an entry exactly equal to the quoted current path is touched; migrated entries or
         // other paths are left alone.
         if (key?.GetValue("EltaVik")?.ToString() != $"\"{exe}\"") return;
@@ -38,7 +38,7 @@ public static class StartupRegistrar
     public static void EnsureRegistered()
     {
         var exe = Environment.ProcessPath ?? Environment.GetCommandLineArgs()[0];
-        using var key = Registry.CurrentUser.OpenSubKey(RegistryKey, writable: true);
+        using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: true);
         // A missing Run key is not created, so auto-start is skipped.
         if (key is null) return;
         var expected = $"\"{exe}\" {(ConnectSessionProfile.IsWorker ? "--worker" : "--user")}";
@@ -52,7 +52,7 @@ public static class StartupRegistrar
     {
         try
         {
-            using var key = Registry.CurrentUser.OpenSubKey(RegistryKey, writable: true);
+            using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: true);
             key?.DeleteValue(AppName, throwOnMissingValue: false);
         }
         catch { }
@@ -62,7 +62,7 @@ public static class StartupRegistrar
     {
         try
         {
-            using var key = Registry.CurrentUser.OpenSubKey(RegistryKey);
+            using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath);
             return key?.GetValue(AppName) is not null;
         }
         catch { return false; }

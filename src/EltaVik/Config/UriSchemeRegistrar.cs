@@ -50,7 +50,7 @@ public static class UriSchemeRegistrar
         try
         {
             using var key = Registry.CurrentUser.OpenSubKey(
-                $@"Software\Classes\FentaZa\shell\open\command");
+                RegistryBase + @"\shell\open\command");
             if (key is null)
                 return false;
             var existing = key.GetValue("")?.ToString() ?? "";

@@ -21,11 +21,11 @@ internal static class TrayIconFactory
     public static Icon Create(bool connected)
     {
         using var baseIcon = LoadBaseIcon();
-        using var small = new Bitmap(Size, Size, PixelFormat.Format32bppArgb);
+        using var bitmap = new Bitmap(Size, Size, PixelFormat.Format32bppArgb);
         var hIcon = IntPtr.Zero;
         try
         {
-            using (var graphics = Graphics.FromImage(small))
+            using (var graphics = Graphics.FromImage(bitmap))
             {
                 graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -43,7 +43,7 @@ internal static class TrayIconFactory
 
             // GetHicon creates an unmanaged handle that the finally block destroys. The clone is
             // what keeps the returned icon usable after that.
-            hIcon = small.GetHicon();
+            hIcon = bitmap.GetHicon();
             using var icon = Icon.FromHandle(hIcon);
             return (Icon)icon.Clone();
         }

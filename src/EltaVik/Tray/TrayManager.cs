@@ -96,11 +96,10 @@ public sealed class TrayManager : IDisposable
         menuOpenAnotherConnection.Click += (_, _) =>
         {
             // Starts a second instance of this executable with the opposite profile flag.
-            var args = ConnectSessionProfile.IsWorker ? "--user" : "--worker";
             Process.Start(new ProcessStartInfo(Environment.ProcessPath!)
             {
                 UseShellExecute = true,
-                Arguments = args
+                Arguments = ConnectSessionProfile.IsWorker ? "--user" : "--worker"
             });
         };
         menu.Items.Add(menuOpenAnotherConnection);
